@@ -27,6 +27,29 @@ namespace MobileClientRAWTest
 
         #region Methodes
 
+        static void Main(string[] args)
+        {
+            Console.Title = BuildTitle();
+            Initialize();
+            TryLogSystemInformations();
+
+            clientId = GetClientIdFromArgs(args);
+            showOnlyOneVehicle = GetManyParameterFromArgs(args);
+
+            mobileClient = new MobileClient(clientId, clientVersion, HOST, READ_ALL_VEHICLES, showOnlyOneVehicle ?? false);
+            mobileClient.MessageRecived += OnMobileClientMessageRecived;
+            mobileClient.ClientException += OnMobileClientClientException;
+            mobileClient.CarReceived += OnMobileClientCarReceived;
+            mobileClient.StartThread();
+
+            // Ends on Enter (or at the end of a piped standard input).
+            Console.ReadLine();
+            mobileClient.Dispose();
+            // The logger's worker runs on a background thread: Stop lets it write what is queued
+            // and the end marker before the process ends.
+            logger.Stop();
+        }
+
         #region Args
 
         /// <summary>
@@ -128,11 +151,11 @@ namespace MobileClientRAWTest
 
         static string GetLogFileNameWithExtension()
         {
-            // The date text follows the current culture's short date format, so that format's
-            // separator characters end up in the file name.
+            // The date is written as dd.MM.yyyy under every culture, so no culture's date
+            // separator (such as "/") ends up in the file name.
             string fileName = "{0} Log.txt";
             DateTime now = DateTime.Now;
-            return String.Format(fileName, now.ToShortDateString());
+            return String.Format(fileName, now.ToString("dd.MM.yyyy"));
         }
 
         /// <summary>
@@ -208,7 +231,7 @@ namespace MobileClientRAWTest
             }
             catch
             {
-                WriteLogMessage(String.Format("Fehler beim ermitteln des RegistryKey-Values für den Key \"{0}\" im Pfad \"{1}\"!", path, key));
+                WriteLogMessage(String.Format("Fehler beim ermitteln des RegistryKey-Values für den Key \"{0}\" im Pfad \"{1}\"!", key, path));
             }
             return value;
         }

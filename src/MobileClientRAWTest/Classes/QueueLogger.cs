@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
+using System.Threading;
 using MobileClientRAWTest.DataModels;
 
 namespace MobileClientRAWTest.Classes
@@ -72,9 +73,17 @@ namespace MobileClientRAWTest.Classes
         /// </summary>
         public void Stop()
         {
-            // Only clears the flag. The worker writes the end marker and closes the file at its
-            // next loop check, and entries still queued stay unwritten.
+            // Waits until the worker has written the queued entries, then clears the flag and
+            // waits until it has written the end marker and closed the file.
+            while (logMessagesQueue.Count > 0 && backgroundWorker.IsBusy)
+            {
+                Thread.Sleep(10);
+            }
             running = false;
+            while (backgroundWorker.IsBusy)
+            {
+                Thread.Sleep(10);
+            }
         }
 
 
