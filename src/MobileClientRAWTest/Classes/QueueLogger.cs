@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.IO;
 using System.Threading;
@@ -14,7 +14,7 @@ namespace MobileClientRAWTest.Classes
     public class QueueLogger: IDisposable
     {
         #region Fields
-        protected Queue<LogMessage> logMessagesQueue;
+        protected ConcurrentQueue<LogMessage> logMessagesQueue;
         protected BackgroundWorker backgroundWorker;
         protected readonly string logPath;
         protected bool isDisposing;
@@ -26,7 +26,7 @@ namespace MobileClientRAWTest.Classes
         public QueueLogger(String logPath)
         {
             this.logPath = logPath;
-            logMessagesQueue = new Queue<LogMessage>();
+            logMessagesQueue = new ConcurrentQueue<LogMessage>();
         }
         #endregion
 
@@ -117,7 +117,7 @@ namespace MobileClientRAWTest.Classes
                 {
                     if (logMessagesQueue.Count > 0)
                     {
-                        LogMessage logMsg = logMessagesQueue.Dequeue();
+                        logMessagesQueue.TryDequeue(out LogMessage logMsg);
                         if (logMsg != null)
                         {
                             if (logMsg.TimeStamp != null)
