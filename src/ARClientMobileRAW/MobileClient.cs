@@ -288,9 +288,9 @@ namespace ARClientMobileRAW
                     RaiseDataRecivedMessage("Länge des Contents invalid (PING?)!");
                 }
 
-                // From the second record on, RaiseDataRecivedMessage drops the per-record
-                // messages.
-                isDataRecivedMessageRaisedOnce = true;
+                // With raiseDataRecivedMessageOnce set, RaiseDataRecivedMessage drops the
+                // per-record messages from the second record on.
+                isDataRecivedMessageRaisedOnce = raiseDataRecivedMessageOnce;
             }
         }
         
@@ -343,8 +343,8 @@ namespace ARClientMobileRAW
 
         #region Events
         /// <summary>
-        /// Forwards messages only until the first record of the current connection has been
-        /// handled.
+        /// Forwards messages for every record, or, with raiseDataRecivedMessageOnce set, only
+        /// until the first record of the current connection has been handled.
         /// </summary>
         private void RaiseDataRecivedMessage(string message)
         {
