@@ -186,17 +186,18 @@ namespace ARClientMobileRAW
             }
             catch (Exception ex)
             {
-                // Any failure, including a read timeout, leads to a 1 s pause and a fresh thread
-                // unless Dispose has run. The handler is told only after the new thread has
-                // started.
+                // Any failure, including a read timeout, leads to a 1 s pause. Unless Dispose has
+                // run by then, the failed connection is closed and a fresh thread started. The
+                // handler is told only after the new thread has started.
                 RaiseExceptionMessage(ex);
                 Exception ex_ = ex;
                 RaiseMessage("Versuche den Thread neu zu starten (Reconnect)...");
+                RaiseMessage("Führe Thread.Sleep von 1s aus...");
+                Thread.Sleep(1000);
+                RaiseMessage("hread.Sleep durchgeführt.");
                 if (!disposedValue)
                 {
-                    RaiseMessage("Führe Thread.Sleep von 1s aus...");
-                    Thread.Sleep(1000);
-                    RaiseMessage("hread.Sleep durchgeführt.");
+                    myTcp?.Close();
                     RaiseMessage("Starte den Thread erneut...");
                     this.StartThread();
                     RaiseMessage("Führe ClientException-Event aus...");

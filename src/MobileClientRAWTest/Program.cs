@@ -223,7 +223,7 @@ namespace MobileClientRAWTest
             Object value = null;
             try
             {
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(path);
+                using RegistryKey rk = Registry.LocalMachine.OpenSubKey(path);
                 if (rk != null)
                 {
                     value = rk.GetValue(key);
