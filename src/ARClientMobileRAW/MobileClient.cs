@@ -172,14 +172,14 @@ namespace ARClientMobileRAW
                         return;
                     }
                     RaiseMessage("Führe ClientException-Event mit einer neuen Instanz einer IDException aus...");
-                    ClientExceptionEventHandler CE_event = ClientException;
-                    if (CE_event == null)
+                    ClientExceptionEventHandler clientExceptionHandler = ClientException;
+                    if (clientExceptionHandler == null)
                     {
                         RaiseMessage("Kein Eventhandler wurde an das ClientException-Event angehangen.");
                         RaiseMessage("Steige aus (return)...");
                         return;
                     }
-                    CE_event(new IDException());
+                    clientExceptionHandler(new IDException());
                     RaiseMessage("ClientException-Event mit einer neuen Instanz einer IDException ausgeführt.");
                 }
 
@@ -190,7 +190,6 @@ namespace ARClientMobileRAW
                 // run by then, the failed connection is closed and a fresh thread started. The
                 // handler is told only after the new thread has started.
                 RaiseExceptionMessage(ex);
-                Exception ex_ = ex;
                 RaiseMessage("Versuche den Thread neu zu starten (Reconnect)...");
                 RaiseMessage("Führe Thread.Sleep von 1s aus...");
                 Thread.Sleep(1000);
@@ -201,10 +200,10 @@ namespace ARClientMobileRAW
                     RaiseMessage("Starte den Thread erneut...");
                     this.StartThread();
                     RaiseMessage("Führe ClientException-Event aus...");
-                    ClientExceptionEventHandler CE_event = ClientException;
-                    if (CE_event != null)
+                    ClientExceptionEventHandler clientExceptionHandler = ClientException;
+                    if (clientExceptionHandler != null)
                     {
-                        CE_event(ex_);
+                        clientExceptionHandler(ex);
                         RaiseMessage("ClientException-Event ausgeführt.");
                     }
                     else
@@ -258,23 +257,22 @@ namespace ARClientMobileRAW
                     // connection.
                     try
                     {
-                        CarReceivedEventHandler CR_event = CarReceived;
-                        if (CR_event != null)
+                        CarReceivedEventHandler carReceivedHandler = CarReceived;
+                        if (carReceivedHandler != null)
                         {
                             RaiseDataRecivedMessage("Führe CarReceived-Event aus...");
-                            CR_event(ref ret);
+                            carReceivedHandler(ref ret);
                             RaiseDataRecivedMessage("CarReceived-Event ausgeführt.");
                         }
                     }
                     catch (Exception ex)
                     {
                         RaiseExceptionMessage(ex, "Unerwarteter Fehler aufgetreten (Exception)!");
-                        Exception ex_ = ex;
                         RaiseMessage("Führe ClientException-Event aus...");
-                        ClientExceptionEventHandler CE_event = ClientException;
-                        if (CE_event != null)
+                        ClientExceptionEventHandler clientExceptionHandler = ClientException;
+                        if (clientExceptionHandler != null)
                         {
-                            CE_event(ex_);
+                            clientExceptionHandler(ex);
                             RaiseMessage("ClientException-Event ausgeführt.");
                         }
                         else
