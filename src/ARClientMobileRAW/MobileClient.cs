@@ -332,7 +332,7 @@ namespace ARClientMobileRAW
         // This code added by Visual Basic to correctly implement the disposable pattern.
         public void Dispose()
         {
-            // Do not change this code.  Put cleanup code in Dispose(ByVal disposing As Boolean) above.
+            // Do not change this code.  Put cleanup code in Dispose(bool disposing) above.
             Dispose(true);
         }
         #endregion
